@@ -1,6 +1,3 @@
-using DevExpress.XtraReports.UI;
-using DevExpress.XtraPrinting;
-using DevExpress.XtraPrintingLinks;
 using DevExpress.Pdf;
 using System.Windows.Forms;
 
