@@ -10,8 +10,7 @@ using System.Windows.Forms;
 namespace ImpressaoDocumentos
 {
     /// <summary>
-    /// Main window. Watches the root folder of Configuracoes.json and hands each new document to
-    /// the rule named by the folder that it arrived in; the list shows what was done.
+    /// Main window: hands each new document under the monitored root to its folder's rule.
     /// </summary>
     public class TryImpressoes : Form
     {
@@ -44,8 +43,7 @@ namespace ImpressaoDocumentos
         }
 
         /// <summary>
-        /// The rule is the one whose nomeGrupoProduto is the name of the document's folder. A
-        /// document with no rule, or of another kind, stays where it is.
+        /// A document with no rule, or of another kind, stays where it is.
         /// </summary>
         public async void processarDocumento(string arquivo)
         {

@@ -5,7 +5,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing.Printing;
 using System.IO;
-using System.Text;
 using System.Windows.Forms;
 
 namespace DevExpress.Utils.Extensions
@@ -37,10 +36,7 @@ namespace DevExpress.Pdf
 
         public void LoadDocument(string arquivo)
         {
-            var cabecalho = new byte[5];
-            using (var leitor = File.OpenRead(arquivo))
-                leitor.Read(cabecalho, 0, 5);
-            if (Encoding.ASCII.GetString(cabecalho) != "%PDF-")
+            if (!File.ReadAllText(arquivo).StartsWith("%PDF-"))
                 throw new InvalidDataException(arquivo + " não é um PDF");
             this.arquivo = arquivo;
         }

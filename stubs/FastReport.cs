@@ -14,7 +14,6 @@ using FastReport.Utils;
 
 namespace FastReport
 {
-    /// <summary>Gives a report's parts the report that they belong to.</summary>
     public class Base : Component
     {
         public Report Report { get { return this as Report; } }
@@ -54,7 +53,7 @@ namespace FastReport
 
         public bool Prepare()
         {
-            paginasPreparadas = new List<string>(paginasModelo);
+            paginasPreparadas = paginasModelo;
             return true;
         }
 
@@ -79,10 +78,6 @@ namespace FastReport
                 janela.Show(owner);
         }
 
-        /// <summary>
-        /// Prints each prepared page as text on PrintSettings.Printer, after a print dialog when
-        /// PrintSettings.ShowDialog is set; Cancel prints nothing.
-        /// </summary>
         public void PrintPrepared()
         {
             var documento = new PrintDocument();
@@ -139,7 +134,6 @@ namespace FastReport
 
 namespace FastReport.Preview
 {
-    /// <summary>Shows the prepared pages' text.</summary>
     public class PreviewControl : UserControl
     {
         readonly TextBox paginas = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
