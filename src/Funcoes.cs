@@ -22,6 +22,8 @@ namespace ImpressaoDocumentos
                 // WinForms windows need an STA thread with their own message loop. Task.Run keeps
                 // the awaiting caller free while Join holds the pool thread until the window
                 // closes.
+                // A report that cannot be loaded is thrown to the caller; its file stays.
+                Exception erro = null;
                 var thread = new Thread(() =>
                 {
                     Application.EnableVisualStyles();
@@ -36,7 +38,8 @@ namespace ImpressaoDocumentos
                     tempForm.AddControl(pvRelatorio);
                     relatorio.Preview = pvRelatorio;
                     pvRelatorio.Parent = tempForm;
-                    relatorio.LoadPrepared(fileLocation);
+                    try { relatorio.LoadPrepared(fileLocation); }
+                    catch (Exception ex) { erro = ex; tempForm.Dispose(); relatorio.Dispose(); return; }
                     relatorio.Preview.Parent = tempForm;
                     relatorio.Preview.Dock = DockStyle.Fill;
                     tempForm.Shown += (s, e) =>
@@ -48,10 +51,12 @@ namespace ImpressaoDocumentos
                     // Blocks until the form closes, so nothing after this line runs while the
                     // preview is open.
                     Application.Run(tempForm);
+                    relatorio.Dispose();
                 });
                 thread.SetApartmentState( ApartmentState.STA);
                 thread.Start();
                 thread.Join();
+                if (erro != null) throw erro;
             });
 
             if (File.Exists(fileLocation))

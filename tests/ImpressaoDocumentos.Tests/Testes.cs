@@ -164,6 +164,9 @@ namespace ImpressaoDocumentos.Tests
         {
             NaJanela(janela =>
             {
+                var parcial = Soltar("Orcamentos", "parcial.fpx", "<preparedreport>");
+                Esperar(() => Lista(janela).Contains("parcial.fpx: "), Lista(janela));
+                Assert.True(File.Exists(parcial));
                 var arquivo = Soltar("Orcamentos", "tela.fpx", preparado);
                 Form tela = null;
                 Esperar(() => (tela = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Relatório")) != null, "relatório não exibido");
