@@ -14,9 +14,7 @@ namespace ImpressaoDocumentos
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            bool IsProcOpen = IsProcessOpen("ImpressaoDocumentos");
-
-            if (IsProcOpen == true)
+            if (IsProcessOpen("ImpressaoDocumentos"))
             {
                 Application.Exit();
             }
