@@ -23,7 +23,7 @@ namespace ImpressaoDocumentos
         public Relatorio(string nomeArquivoRelatorio, string assuntoEmail = "", string mensagemEmail = "")
         {
             // If the named template is missing, only a message is shown and report stays null.
-            if (File.Exists(Application.StartupPath + @"\Relatorios\" + nomeArquivoRelatorio + ""))
+            if (File.Exists(Application.StartupPath + @"\Relatorios\" + nomeArquivoRelatorio))
             {
                 this.nomeArquivoRelatorioInformado = nomeArquivoRelatorio;
                 if (this.configuracoesRelatorio == null)
@@ -35,10 +35,10 @@ namespace ImpressaoDocumentos
                 this.report = new TryReport();
                 // A customised copy is preferred. For "Pedido.frx", Relatorios\CustomPedido.frx is
                 // loaded if present, else Relatorios\Pedido.frx.
-                if (File.Exists(Application.StartupPath + @"\Relatorios\Custom" + nomeArquivoRelatorio + ""))
-                    this.report.Load(Application.StartupPath + @"\Relatorios\Custom" + nomeArquivoRelatorio + "");
+                if (File.Exists(Application.StartupPath + @"\Relatorios\Custom" + nomeArquivoRelatorio))
+                    this.report.Load(Application.StartupPath + @"\Relatorios\Custom" + nomeArquivoRelatorio);
                 else
-                    this.report.Load(Application.StartupPath + @"\Relatorios\" + nomeArquivoRelatorio + "");
+                    this.report.Load(Application.StartupPath + @"\Relatorios\" + nomeArquivoRelatorio);
 
                 // Every connection saved in the template is replaced with the "cnBancoDados"
                 // connection string from the application config, with a 120-second command
@@ -74,10 +74,10 @@ namespace ImpressaoDocumentos
         /// </summary>
         public void carregarArquivo()
         {
-            if (File.Exists(Application.StartupPath + @"\Relatorios\Custom" + this.nomeArquivoRelatorioInformado + ""))
-                this.report.Load(Application.StartupPath + @"\Relatorios\Custom" + this.nomeArquivoRelatorioInformado + "");
+            if (File.Exists(Application.StartupPath + @"\Relatorios\Custom" + this.nomeArquivoRelatorioInformado))
+                this.report.Load(Application.StartupPath + @"\Relatorios\Custom" + this.nomeArquivoRelatorioInformado);
             else
-                this.report.Load(Application.StartupPath + @"\Relatorios\" + this.nomeArquivoRelatorioInformado + "");
+                this.report.Load(Application.StartupPath + @"\Relatorios\" + this.nomeArquivoRelatorioInformado);
             for (int i = 0; i <= report.Dictionary.Connections.Count - 1; i++)
             {
                 this.report.Dictionary.Connections[i].ConnectionString = ConfigurationManager.ConnectionStrings["cnBancoDados"].ConnectionString;
@@ -146,7 +146,7 @@ namespace ImpressaoDocumentos
             pvRelatorio.Enter += Preview_Enter;
             pvRelatorio.PreviewKeyDown += Preview_PreviewKeyDown;
             pvRelatorio.Parent = tela;
-            var result = this.Report.Prepare();
+            this.Report.Prepare();
             tela.Controls.Add(pvRelatorio);
             this.Report.Show(tela);
             pvRelatorio.BringToFront();
