@@ -126,7 +126,7 @@ namespace ImpressaoDocumentos
             Form tela = new Form();
             tela.Width = 500;
             tela.Height = 500;
-            tela.FormClosing += fControle_FormClosing;
+            tela.FormClosing += Tela_FormClosing;
             tela.MaximizeBox = true;
             tela.FormClosed += Tela_FormClosed;
             // KeyPreview lets the form see Escape before the preview control does, so Tela_KeyDown
@@ -165,7 +165,7 @@ namespace ImpressaoDocumentos
             GC.Collect();
         }
 
-        private void fControle_FormClosing(object sender, FormClosingEventArgs e)
+        private void Tela_FormClosing(object sender, FormClosingEventArgs e)
         {
 
         }
@@ -182,14 +182,12 @@ namespace ImpressaoDocumentos
         private void Tela_Shown(object sender, EventArgs e)
         {
             var tela = sender as Form;
-            var objAux = tela.Controls.Find("pvRelatorio", true).FirstOrDefault();
-            if(objAux != null)
+            var pvRelatorio = tela.Controls.Find("pvRelatorio", true).FirstOrDefault();
+            if(pvRelatorio != null)
             {
-                tela.ActiveControl = objAux as Control;
-                objAux.BringToFront();
-                objAux.Focus();
-               
-                (objAux as PreviewControl).Focus();
+                tela.ActiveControl = pvRelatorio;
+                pvRelatorio.BringToFront();
+                pvRelatorio.Focus();
             }
         }
 
